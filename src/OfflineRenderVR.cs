@@ -188,7 +188,7 @@ public class OfflineRenderVR : MonoBehaviour {
         // Image sequences are written unless this is a real-time movie capture; a non-real-time
         // movie run writes both the sequence and the movie.
         if (!_realtimeCapture || !_movieExport) {
-            if (_format == FileFormat.EXR) {
+            if (_format == FileFormat.OpenEXR) {
                 int part = 0;
                 int eflags = 0;
                 // The equirectangular image is twice as wide as tall; 2048 gives 2048x1024.
@@ -301,7 +301,7 @@ public class OfflineRenderVR : MonoBehaviour {
         EndFrame = offlineRender.EndFrame;
         // The frame counter is carried over so numbering continues from the base controller
         // instead of restarting.
-        GlobalFrameNumber = OfflineRender.GlobalFrameNumber;
+        GlobalFrameNumber = offlineRender.GlobalFrameNumber;
         Save = offlineRender.Save;
         _movieExport = offlineRender.MovieExport;
         _realtimeCapture = offlineRender.RealtimeCapture;

@@ -189,7 +189,8 @@ namespace prinevia.FrameCapture
         {
             public fcMP4Config conf;
             public readonly List<string> outputs = new List<string>();
-            public readonly string video = Path.GetTempFileName(), audio = Path.GetTempFileName();
+            public readonly string video = Temp(), audio = Temp();
+            private static string Temp() => Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             public long frames, samples;
             public double origin;
             public byte[] last;

@@ -71,7 +71,7 @@ namespace UnityEngine
 
         /// <summary>Calls the plug-in's render-thread function with the event id.</summary>
         public static void IssuePluginEvent(IntPtr callback, int eventID) =>
-            Marshal.GetDelegateForFunctionPointer<RenderEvent>(callback)(eventID);
+            Marshal.GetDelegateForFunctionPointer(callback, typeof(RenderEvent)).DynamicInvoke(eventID);
     }
 
     public struct Color

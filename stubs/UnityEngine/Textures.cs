@@ -122,10 +122,9 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader ?? throw new ArgumentNullException(nameof(shader));
+            if (shader == null) throw new ArgumentNullException(nameof(shader));
         }
 
-        public Shader shader { get; }
         public void SetTexture(string name, Texture value) => properties[name] = value;
         public void SetFloat(string name, float value) => properties[name] = value;
     }

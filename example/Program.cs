@@ -16,7 +16,8 @@ public static class Program
     {
         var settings = args.Select(a => a.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
         var render = Build(settings);
-        for (var frame = 0; frame < int.Parse(settings.GetValueOrDefault("Frames", "1")); frame++) PlayerLoop.RunFrame();
+        var frames = int.Parse(settings.GetValueOrDefault("Frames", "1"));
+        for (var frame = 0; frame < frames; frame++) PlayerLoop.RunFrame();
         Finish();
     }
 

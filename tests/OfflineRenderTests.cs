@@ -50,12 +50,12 @@ public class OfflineRenderTests : IDisposable
     private string[] Files() => Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
         .Select(f => Path.GetRelativePath(dir, f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 
-    private string File(string name) => Path.Combine(dir, name);
+    private string Output(string name) => Path.Combine(dir, name);
 
     /// <summary>Channel names with their first value, and the size, of an uncompressed scanline OpenEXR file.</summary>
     private static (Dictionary<string, float> channels, int width, int height) ReadExr(string path)
     {
-        using var r = new BinaryReader(System.IO.File.OpenRead(path));
+        using var r = new BinaryReader(File.OpenRead(path));
         Assert.Equal(20000630, r.ReadInt32());
         r.ReadInt32();
         string Text() => Encoding.ASCII.GetString(Enumerable.Range(0, 256).Select(_ => r.ReadByte()).TakeWhile(b => b != 0).ToArray());
@@ -91,13 +91,13 @@ public class OfflineRenderTests : IDisposable
 
     private (int, int) PngSize(string name)
     {
-        var bytes = System.IO.File.ReadAllBytes(File(name));
+        var bytes = File.ReadAllBytes(Output(name));
         return (BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20)));
     }
 
     private string Probe(string name)
     {
-        var start = new ProcessStartInfo("ffprobe", $"-v error -count_frames -show_entries stream=codec_name,width,height,nb_read_frames -of compact=nk=0 \"{File(name)}\"") { RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("ffprobe", $"-v error -count_frames -show_entries stream=codec_name,width,height,nb_read_frames -of compact=nk=0 \"{Output(name)}\"") { RedirectStandardOutput = true };
         using var ffprobe = Process.Start(start);
         var output = ffprobe.StandardOutput.ReadToEnd();
         ffprobe.WaitForExit();
@@ -115,7 +115,7 @@ public class OfflineRenderTests : IDisposable
         Program.Finish();
 
         Assert.Equal(new[] { "Main/Main_0001.exr", "Main/Main_0002.exr" }, Files());
-        var (channels, width, height) = ReadExr(File("Main/Main_0001.exr"));
+        var (channels, width, height) = ReadExr(Output("Main/Main_0001.exr"));
         var layers = new[] { "Depth", "Diffuse", "EmissionLighting", "MotionVectors", "Reflections", "Shadow1", "Shadow2", "Specular", "WorldNormals" };
         Assert.Equal(new[] { "B", "G", "R" }.Concat(layers.SelectMany(l => new[] { "A", "B", "G", "R" }.Select(c => $"{l}.{c}"))).OrderBy(c => c, StringComparer.Ordinal),
             channels.Keys);
@@ -170,7 +170,7 @@ public class OfflineRenderTests : IDisposable
     public void Capture360InOfflineRender()
     {
         Assert.Equal(new[] { "Main.mp4", "Main_0001.exr", "Main_0002.exr" }, Run("_360=true Resolution=256 MovieExport=true Save=true Frames=3"));
-        var (channels, width, height) = ReadExr(File("Main_0001.exr"));
+        var (channels, width, height) = ReadExr(Output("Main_0001.exr"));
         Assert.Equal(new[] { "A", "B", "G", "R" }, channels.Keys);
         Assert.Equal((256, 128), (width, height));
         Assert.Contains("codec_name=h264|width=256|height=128|nb_read_frames=2", Probe("Main.mp4"));
@@ -179,14 +179,14 @@ public class OfflineRenderTests : IDisposable
         Assert.Equal((256, 128), PngSize("Main_0001.png"));
 
         Run("_360=true Resolution=256 OutputPath= Save=true Frames=2");
-        Assert.False(System.IO.File.Exists("Main_0001.exr"));
+        Assert.False(File.Exists("Main_0001.exr"));
     }
 
     [Fact]
     public void OfflineRenderVRCapturesThroughRenderThreadCallsUntilStopped()
     {
         Run("VR=true Resolution=256 MovieExport=true Save=true Frames=2");
-        var (channels, width, height) = ReadExr(File("Main_0001.exr"));
+        var (channels, width, height) = ReadExr(Output("Main_0001.exr"));
         Assert.Equal(new[] { "A", "B", "G", "R" }, channels.Keys);
         Assert.Equal((256, 128), (width, height));
         Assert.Contains("codec_name=h264|width=256|height=128|nb_read_frames=2", Probe("Main.mp4"));

@@ -60,15 +60,18 @@ namespace prinevia.FrameCapture
 
         public static void fcGuard(Action body) => body();
 
-        /// <summary>RGBA values of the texture sampled to width x height, rows bottom-up when flipY.</summary>
-        private static float[] Read(Texture texture, int width, int height, bool flipY)
+        /// <summary>
+        /// count channels from first (0-3 = R, G, B, A) of the texture sampled to width x height,
+        /// rows bottom-up when flipY.
+        /// </summary>
+        private static float[] Read(Texture texture, int width, int height, bool flipY, int first = 0, int count = 4)
         {
-            var values = new float[width * height * 4];
+            var values = new float[width * height * count];
             for (var y = 0; y < height; y++)
             {
                 var row = (flipY ? height - 1 - y : y) * texture.height / height;
                 for (var x = 0; x < width; x++)
-                    Array.Copy(texture.Texels, (row * texture.width + x * texture.width / width) * 4, values, (y * width + x) * 4, 4);
+                    Array.Copy(texture.Texels, (row * texture.width + x * texture.width / width) * 4 + first, values, (y * width + x) * count, count);
             }
             return values;
         }
@@ -103,10 +106,7 @@ namespace prinevia.FrameCapture
         {
             var frame = Get<ExrFrame>(ctx.ptr);
             if (frame == null || !texture) return false;
-            var rgba = Read(texture, frame.width, frame.height, flipY);
-            var values = new float[frame.width * frame.height];
-            for (var i = 0; i < values.Length; i++) values[i] = rgba[i * 4 + channel];
-            frame.layers.Add((name, texture.format == RenderTextureFormat.ARGBFloat, values));
+            frame.layers.Add((name, texture.format == RenderTextureFormat.ARGBFloat, Read(texture, frame.width, frame.height, flipY, channel, 1)));
             return true;
         }
 
@@ -254,23 +254,24 @@ namespace prinevia.FrameCapture
             handles.Remove(ctx.ptr);
             if (movie == null) return;
             var c = movie.conf;
-            foreach (var output in movie.frames > 0 ? movie.outputs : new List<string>())
-            {
-                var args = new List<string> { "-y", "-loglevel", "error", "-f", "rawvideo", "-pix_fmt", "rgba",
-                    "-s", $"{c.video_width}x{c.video_height}", "-framerate", $"{c.video_max_framerate}", "-i", movie.video };
-                if (movie.samples > 0)
-                    args.AddRange(new[] { "-f", "f32le", "-ar", $"{c.audio_sampling_rate}", "-ac", $"{c.audio_num_channels}",
-                        "-i", movie.audio, "-c:a", "aac", "-b:a", $"{c.audio_bitrate}" });
-                args.AddRange(new[] { "-c:v", "libx264", "-b:v", $"{c.video_bitrate}", "-pix_fmt", "yuv420p", output });
-                var start = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-                args.ForEach(start.ArgumentList.Add);
-                using (var ffmpeg = Process.Start(start))
+            if (movie.frames > 0)
+                foreach (var output in movie.outputs)
                 {
-                    var errors = ffmpeg.StandardError.ReadToEnd();
-                    ffmpeg.WaitForExit();
-                    if (ffmpeg.ExitCode != 0) UnityEngine.Debug.LogError("[fcAPI] ffmpeg failed: " + errors);
+                    var args = new List<string> { "-y", "-loglevel", "error", "-f", "rawvideo", "-pix_fmt", "rgba",
+                        "-s", $"{c.video_width}x{c.video_height}", "-framerate", $"{c.video_max_framerate}", "-i", movie.video };
+                    if (movie.samples > 0)
+                        args.AddRange(new[] { "-f", "f32le", "-ar", $"{c.audio_sampling_rate}", "-ac", $"{c.audio_num_channels}",
+                            "-i", movie.audio, "-c:a", "aac", "-b:a", $"{c.audio_bitrate}" });
+                    args.AddRange(new[] { "-c:v", "libx264", "-b:v", $"{c.video_bitrate}", "-pix_fmt", "yuv420p", output });
+                    var start = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+                    args.ForEach(start.ArgumentList.Add);
+                    using (var ffmpeg = Process.Start(start))
+                    {
+                        var errors = ffmpeg.StandardError.ReadToEnd();
+                        ffmpeg.WaitForExit();
+                        if (ffmpeg.ExitCode != 0) UnityEngine.Debug.LogError("[fcAPI] ffmpeg failed: " + errors);
+                    }
                 }
-            }
             File.Delete(movie.video);
             File.Delete(movie.audio);
         }

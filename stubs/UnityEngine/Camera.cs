@@ -43,10 +43,10 @@ namespace UnityEngine
 
         private List<MonoBehaviour> Scripts() => gameObject.components.OfType<MonoBehaviour>().Where(b => b.enabled && b.awoken).ToList();
 
-        private void RunBuffers(CameraEvent evt, RenderTexture frame)
+        private static void RunBuffers<TEvent>(List<(TEvent evt, CommandBuffer buffer)> buffers, TEvent evt, RenderTexture frame)
         {
             foreach (var (e, buffer) in buffers.ToList())
-                if (e == evt) buffer.Execute(frame);
+                if (e.Equals(evt)) buffer.Execute(frame);
         }
 
         /// <summary>
@@ -63,16 +63,15 @@ namespace UnityEngine
             activeTexture = dest;
             var frame = new RenderTexture(target.width, target.height, 24, target.format);
             frame.Fill(backgroundColor);
-            RunBuffers(CameraEvent.AfterGBuffer, frame);
-            RunBuffers(CameraEvent.BeforeLighting, frame);
+            RunBuffers(buffers, CameraEvent.AfterGBuffer, frame);
+            RunBuffers(buffers, CameraEvent.BeforeLighting, frame);
             foreach (var light in Object.FindObjectsOfType<Light>().Where(l => l.enabled))
-                foreach (var (e, buffer) in light.buffers.ToList())
-                    if (e == LightEvent.AfterScreenspaceMask) buffer.Execute(frame);
-            RunBuffers(CameraEvent.BeforeImageEffects, frame);
+                RunBuffers(light.buffers, LightEvent.AfterScreenspaceMask, frame);
+            RunBuffers(buffers, CameraEvent.BeforeImageEffects, frame);
             var effects = false;
             foreach (var s in scripts) effects |= s.Send("OnRenderImage", frame, dest);
             if (!effects) Graphics.Blit(frame, dest);
-            RunBuffers(CameraEvent.AfterEverything, target);
+            RunBuffers(buffers, CameraEvent.AfterEverything, target);
             foreach (var s in scripts) s.Send("OnPostRender");
         }
 

@@ -70,7 +70,7 @@ namespace UnityEngine
         public bool autoGenerateMips { get; set; } = true;
         public bool enableRandomWrite { get; set; }
         internal override bool eightBit => format == RenderTextureFormat.ARGB32;
-        public bool Create() => Texels != null;
+        public bool Create() => true;
     }
 
     public static class Graphics

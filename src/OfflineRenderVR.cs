@@ -75,6 +75,8 @@ public class OfflineRenderVR : MonoBehaviour {
     private fcPNGContext _pngCtx;
     private Coroutine _startCoroutine;
     private OfflineRender _baseController;
+    // Held by the audio thread while it adds a frame and by ReleaseContexts while it destroys the movie.
+    private readonly object _movieLock = new object();
     
     #region Messages
     private void Awake() {
@@ -107,8 +109,10 @@ public class OfflineRenderVR : MonoBehaviour {
     /// through to the encoder as is.
     /// </summary>
     private void OnAudioFilterRead(float[] data, int channels) {
-        if (Save && _movieExport) {
-            fcMP4AddAudioFrame(_movieContext, data, data.Length, -1d);
+        lock (_movieLock) {
+            if (Save && _movieExport) {
+                fcMP4AddAudioFrame(_movieContext, data, data.Length, -1d);
+            }
         }
     }
    
@@ -174,7 +178,7 @@ public class OfflineRenderVR : MonoBehaviour {
         _rendering = true;
         // While the cubemap renders, OnPostRender fires once per face; the flag makes those calls
         // only count faces instead of advancing GlobalFrameNumber.
-        Camera.main.RenderToCubemap(_cubetex, 63);
+        _cam.RenderToCubemap(_cubetex, 63);
         _rendering = false;
         _equiMaterial.SetTexture("_Cube", _cubetex);
         Graphics.Blit(Texture2D.blackTexture, _targetTexture, _equiMaterial, 0);
@@ -201,7 +205,8 @@ public class OfflineRenderVR : MonoBehaviour {
                 // Pass 4 or 3 is chosen by the project color space so the PNG gets correctly
                 // encoded color from the linear target.
                 Graphics.Blit(_targetTexture, _movieTarget, _equiMaterial, QualitySettings.activeColorSpace == ColorSpace.Gamma ? 4 : 3);
-                calls.Add(fcPngExportTexture(_pngCtx, pngfilename, _movieTarget, true, convert));
+                // Issued at once, so the PNG is read before the movie blit below reuses the target.
+                GL.IssuePluginEvent(fcGetRenderEventFunc(), fcPngExportTexture(_pngCtx, pngfilename, _movieTarget, true, convert));
             }
         }
 
@@ -221,8 +226,8 @@ public class OfflineRenderVR : MonoBehaviour {
             calls.Add(_movieCallback);
         }
         
-        // The export calls are only queued above; issuing them as plugin events runs them on the
-        // render thread after the blits, in the order they were added.
+        // The other export calls are only queued above; issuing them as plugin events runs them on
+        // the render thread after the blits, in the order they were added.
         foreach (var c in calls) {
             GL.IssuePluginEvent(fcGetRenderEventFunc(), c);
         }
@@ -257,7 +262,7 @@ public class OfflineRenderVR : MonoBehaviour {
         _equiMaterial = new Material(_equiShader);
         
         if (!string.IsNullOrEmpty(_outputPath)) {
-            System.IO.Directory.CreateDirectory(_outputPath);
+            System.IO.Directory.CreateDirectory(OfflineRenderUtils.ParseString(_outputPath, _cam));
         }
 
         Application.runInBackground = true;
@@ -267,6 +272,8 @@ public class OfflineRenderVR : MonoBehaviour {
         if (_cubetex) {
             DestroyImmediate(_cubetex);
         }
+        if (_targetTexture) DestroyImmediate(_targetTexture);
+        if (_movieTarget) DestroyImmediate(_movieTarget);
 
         // Each cube face is a quarter of the output width; 2048 gives 512-pixel faces, matching
         // the four faces that span the panorama's 360 degrees.
@@ -287,6 +294,8 @@ public class OfflineRenderVR : MonoBehaviour {
     }
     
     public void SetupFromNormalOffline(OfflineRender offlineRender) {
+        // The contexts OnEnable created are released before they are created again below.
+        ReleaseContexts();
         _baseController = offlineRender;
         _resolution = offlineRender.Resolution;
         _outputPath = offlineRender.OutputPath;
@@ -307,7 +316,7 @@ public class OfflineRenderVR : MonoBehaviour {
         _realtimeCapture = offlineRender.RealtimeCapture;
         _videoBitrate = offlineRender.VideoBitrate;
         if (!string.IsNullOrEmpty(_outputPath)) {
-            System.IO.Directory.CreateDirectory(_outputPath);
+            System.IO.Directory.CreateDirectory(OfflineRenderUtils.ParseString(_outputPath, _cam));
         }
         // Contexts are rebuilt after copying settings because the movie context depends on
         // resolution, path and bitrate.
@@ -375,9 +384,11 @@ public class OfflineRenderVR : MonoBehaviour {
                 // destroyed.
                 fcEraseDeferredCall(_movieCallback);
                 _movieCallback = 0;
-                if (_movieContext.ptr != IntPtr.Zero) {
-                    fcMP4DestroyContext(_movieContext);
-                    _movieContext.ptr = IntPtr.Zero;
+                lock (_movieLock) {
+                    if (_movieContext.ptr != IntPtr.Zero) {
+                        fcMP4DestroyContext(_movieContext);
+                        _movieContext.ptr = IntPtr.Zero;
+                    }
                 }
                 if (_ostream.ptr != IntPtr.Zero) {
                     fcDestroyStream(_ostream);

@@ -191,13 +191,14 @@ public class OfflineRenderTests : IDisposable
         Assert.Equal((256, 128), (width, height));
         Assert.Contains("codec_name=h264|width=256|height=128|nb_read_frames=2", Probe("Main.mp4"));
 
-        var render = Program.Build(Settings("VR=true Resolution=256 Format=PNG Save=true"));
+        var render = Program.Build(Settings("VR=true Resolution=256 Format=PNG Save=true OutputPath={dir}/${camera}"));
         Assert.False(render.enabled);
+        render.gameObject.tag = "Untagged";
         Frames(2);
         render.GetComponent<OfflineRenderVR>().StopCapture();
         Frames(2);
-        Assert.Equal(new[] { "Main_0001.png", "Main_0002.png" }, Files());
-        Assert.Equal((256, 128), PngSize("Main_0001.png"));
+        Assert.Equal(new[] { "Main/Main_0001.png", "Main/Main_0002.png" }, Files());
+        Assert.Equal((256, 128), PngSize("Main/Main_0001.png"));
     }
 
     [Fact]

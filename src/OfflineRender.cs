@@ -130,6 +130,8 @@ namespace prinevia.runtime
 
         private fcAPI.fcPNGContext pngCtx_;
         private bool contextCreated_;
+        // Held by the audio thread while it adds a frame and by ReleaseContexts while it destroys the movie.
+        private readonly object movieLock_ = new object();
         private bool _rendering;
 
         private void Awake()
@@ -238,7 +240,8 @@ namespace prinevia.runtime
         private void OnDestroy()
         {
             Application.targetFrameRate = _oldFrameRate;
-            
+            foreach (var element in RenderElements)
+                element.Cleanup();
         }
 
         private void OnPreRender()
@@ -255,8 +258,9 @@ namespace prinevia.runtime
         /// </summary>
         private void OnAudioFilterRead(float[] data, int channels)
         {
-            if (save_ && MovieExport)
-                fcAPI.fcMP4AddAudioFrame(movieContext_, data, data.Length, -1);
+            lock (movieLock_)
+                if (save_ && MovieExport)
+                    fcAPI.fcMP4AddAudioFrame(movieContext_, data, data.Length, -1);
         }
 
         private IEnumerator OnPostRender()
@@ -375,11 +379,8 @@ namespace prinevia.runtime
             if (Offscreen)
             {
                 cam_.targetTexture = null;
-                
+                DestroyImmediate(camTargetTexture_);
             }
-            foreach (var element in RenderElements)
-                element.Cleanup();
-            
         }
         
 
@@ -461,6 +462,7 @@ namespace prinevia.runtime
             {
                 movieAction = delegate
                 {
+                lock (movieLock_)
                 if (movieContext_.ptr != IntPtr.Zero)
                     {
                         fcAPI.fcMP4DestroyContext(movieContext_);
@@ -552,6 +554,7 @@ namespace prinevia.runtime
                                     Graphics.Blit(element.ElementFrameBuffer, tempPng);
 
                                 fcAPI.fcPngExportPixels(pngCtx_, pngPath, tempPng, !beauty || element.FlipY);
+                                DestroyImmediate(tempPng);
 
 
                             }
@@ -608,7 +611,7 @@ namespace prinevia.runtime
                             Graphics.Blit(tex, tempTarget_);
                         } else
                         {
-                            Graphics.Blit(tex, tempTarget_, equiMaterial_, 1);
+                            Graphics.Blit(tex, tempTarget_, equiMaterial_, pass);
                         }
 
                         fcAPI.fcMP4AddVideoFramePixels(movieContext_, tempTarget_, time);

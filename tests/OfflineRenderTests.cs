@@ -107,12 +107,14 @@ public class OfflineRenderTests : IDisposable
     [Fact]
     public void OpenExrSequenceHoldsEveryElementAsLayersFromFrameOne()
     {
-        Program.Build(Settings("OutputPath={dir}/${camera} Format=OpenEXR Save=true Background=0.25,0.5,0.75 " +
+        var render = Program.Build(Settings("OutputPath={dir}/${camera} Format=OpenEXR Save=true Background=0.25,0.5,0.75 " +
             "Elements=Beauty,Depth,Diffuse,EmissionLighting,MotionVectors,Reflections,Shadows,Specular,WorldNormals"));
         var second = new GameObject("Second sun").AddComponent<Light>();
         second.type = LightType.Directional;
         Frames(3);
-        Program.Finish();
+        var cam = render.GetComponent<Camera>();
+        UnityEngine.Object.DestroyImmediate(render);
+        Assert.Equal((0, 0), (cam.commandBufferCount, second.commandBufferCount));
 
         Assert.Equal(new[] { "Main/Main_0001.exr", "Main/Main_0002.exr" }, Files());
         var (channels, width, height) = ReadExr(Output("Main/Main_0001.exr"));

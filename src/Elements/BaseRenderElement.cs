@@ -44,6 +44,11 @@ namespace prinevia.runtime.Elements
 		public bool FlipY { get; protected set; }
 
 		/// <summary>
+		/// Takes each command buffer off the camera or light it was added to; run by Cleanup.
+		/// </summary>
+		protected readonly List<System.Action> BufferRemovals = new List<System.Action>();
+
+		/// <summary>
 		/// Stores the camera and detects post-processing before calling SetupCamera, which reads
 		/// Cam. Overrides that skip this leave Cam unset.
 		/// </summary>
@@ -137,6 +142,7 @@ namespace prinevia.runtime.Elements
 			// The buffer is attached while still empty. The caller adds commands afterwards, and
 			// they run on every render of that camera.
 			cam.AddCommandBuffer(evt, cb);
+			BufferRemovals.Add(() => { if (cam) cam.RemoveCommandBuffer(evt, cb); });
 			return cb;
 		}
 
@@ -147,6 +153,7 @@ namespace prinevia.runtime.Elements
 				name = BufferName
 			};
 			light.AddCommandBuffer(evt, cb);
+			BufferRemovals.Add(() => { if (light) light.RemoveCommandBuffer(evt, cb); });
 			return cb;
 		}
 
@@ -175,8 +182,14 @@ namespace prinevia.runtime.Elements
 			return new RenderTexture(w, h, depth, format,  sRGB? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Default);
 		}
 
+		/// <summary>
+		/// Removes the element's command buffers and destroys its frame buffer.
+		/// </summary>
 		public virtual void Cleanup()
 		{
+			BufferRemovals.ForEach(remove => remove());
+			BufferRemovals.Clear();
+			if (ElementFrameBuffer) Object.DestroyImmediate(ElementFrameBuffer);
 		}
 
 		/// <summary>

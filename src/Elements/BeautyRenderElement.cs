@@ -15,6 +15,7 @@ namespace prinevia.runtime.Elements
 
 		private Camera _cam;
 		private bool _isUnity56 = false;
+		private Material _material;
 		public override void SetupCamera()
 		{
 			bool hdr = Cam.allowHDR;
@@ -41,7 +42,9 @@ namespace prinevia.runtime.Elements
 				return;
 			}
 			
-			Graphics.Blit(src, ElementFrameBuffer, new Material(Shader.Find("prinevia/CubeToEqui")), 1);
+			// The material is made once, on the first frame that needs it.
+			if (_material == null) _material = new Material(Shader.Find("prinevia/CubeToEqui"));
+			Graphics.Blit(src, ElementFrameBuffer, _material, 1);
 		}
 
 		public override void ElementPostRender(Camera cam)

@@ -23,6 +23,8 @@ namespace prinevia.runtime.Elements
 
         public override void SetupCamera()
         {
+	        // A repeated setup first takes off the passes and textures of the last one.
+	        Cleanup();
 			ElementFrameBuffer = CreateFrameBuffer(RenderTextureFormat.ARGB32,0, Cam);
 	        _shadowTextures.Clear();
 	        
@@ -42,6 +44,7 @@ namespace prinevia.runtime.Elements
 		        // After the screen-space mask, the current target holds this light's shadow mask,
 		        // which the blit copies out.
 		        light.AddCommandBuffer(LightEvent.AfterScreenspaceMask, cb);
+		        BufferRemovals.Add(() => { if (light) light.RemoveCommandBuffer(LightEvent.AfterScreenspaceMask, cb); });
 				cb.Blit(BuiltinRenderTextureType.CurrentActive, shadowTex);
 		        _shadowTextures.Add(shadowTex);
 	        }
@@ -49,9 +52,16 @@ namespace prinevia.runtime.Elements
 	        if(_shadowTextures.FirstOrDefault() != null)
 	        {
 		        // The exposed buffer becomes the first light's copy and replaces the placeholder
-		        // created at the top.
+		        // created at the top, which is destroyed.
+		        UnityEngine.Object.DestroyImmediate(ElementFrameBuffer);
 		        ElementFrameBuffer = _shadowTextures.First();
 	        }
+        }
+
+        public override void Cleanup()
+        {
+	        foreach (var shadowTex in _shadowTextures) UnityEngine.Object.DestroyImmediate(shadowTex);
+	        base.Cleanup();
         }
 
         public override void Save(fcEXRContext ctx)

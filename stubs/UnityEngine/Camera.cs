@@ -18,7 +18,9 @@ namespace UnityEngine
         internal readonly List<(LightEvent evt, CommandBuffer buffer)> buffers = new List<(LightEvent, CommandBuffer)>();
         public LightType type { get; set; } = LightType.Point;
         public LightShadows shadows { get; set; }
+        public int commandBufferCount => buffers.Count;
         public void AddCommandBuffer(LightEvent evt, CommandBuffer buffer) => buffers.Add((evt, buffer));
+        public void RemoveCommandBuffer(LightEvent evt, CommandBuffer buffer) => buffers.Remove((evt, buffer));
     }
 
     public sealed class Camera : Behaviour
@@ -38,7 +40,9 @@ namespace UnityEngine
         public static Camera main => GameObject.all.Where(g => g.activeSelf && g.tag == "MainCamera")
             .Select(g => g.GetComponent<Camera>()).FirstOrDefault(c => c && c.enabled);
 
+        public int commandBufferCount => buffers.Count;
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => buffers.Add((evt, buffer));
+        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => buffers.Remove((evt, buffer));
         public void RemoveAllCommandBuffers() => buffers.Clear();
 
         private List<MonoBehaviour> Scripts() => gameObject.components.OfType<MonoBehaviour>().Where(b => b.enabled && b.awoken).ToList();

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using prinevia.FrameCapture;
 using static prinevia.FrameCapture.fcAPI;
@@ -9,7 +10,6 @@ using prinevia.runtime;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
-using UnityPath=System.IO.Path;
 
 /// <summary>
 /// VR-specific offline rendering, outputting equirectangular panoramas.
@@ -126,7 +126,7 @@ public class OfflineRenderVR : MonoBehaviour {
             yield break;
         }
         _face = 0;
-        if (UnityEngine.Application.isPlaying) {
+        if (Application.isPlaying) {
             GlobalFrameNumber++;
         }
     }
@@ -183,10 +183,10 @@ public class OfflineRenderVR : MonoBehaviour {
         _equiMaterial.SetTexture("_Cube", _cubetex);
         Graphics.Blit(Texture2D.blackTexture, _targetTexture, _equiMaterial, 0);
         
-        string outputp = OfflineRenderUtils.ParseString(_outputPath, _cam);
-        string outputfile = OfflineRenderUtils.ParseString(_outputFilename, _cam);
-        long fn = GlobalFrameNumber;
-        string filename = UnityPath.Combine(outputp,$"{outputfile}_{fn:0000}.exr");
+        string path = OfflineRenderUtils.ParseString(_outputPath, _cam);
+        string filename = OfflineRenderUtils.ParseString(_outputFilename, _cam);
+        long number = GlobalFrameNumber;
+        string outputFile = Path.Combine(path,$"{filename}_{number:0000}.exr");
         List<int> calls = new List<int>();
 
         // Image sequences are written unless this is a real-time movie capture; a non-real-time
@@ -196,17 +196,17 @@ public class OfflineRenderVR : MonoBehaviour {
                 int part = 0;
                 int eflags = 0;
                 // The equirectangular image is twice as wide as tall; 2048 gives 2048x1024.
-                calls.Add(fcExrBeginFrame(_ctx, filename, _resolution, _resolution/2, part));
+                calls.Add(fcExrBeginFrame(_ctx, outputFile, _resolution, _resolution/2, part));
                 calls.AddRange(SaveSimple(_ctx, _targetTexture));
                 calls.Add(fcExrEndFrame(_ctx, eflags));
             } else {
-                string pngfilename = UnityPath.Combine(outputp,$"{outputfile}_{fn:0000}.png");
+                string pngPath = Path.Combine(path,$"{filename}_{number:0000}.png");
                 int convert = 0;
                 // Pass 4 or 3 is chosen by the project color space so the PNG gets correctly
                 // encoded color from the linear target.
                 Graphics.Blit(_targetTexture, _movieTarget, _equiMaterial, QualitySettings.activeColorSpace == ColorSpace.Gamma ? 4 : 3);
                 // Issued at once, so the PNG is read before the movie blit below reuses the target.
-                GL.IssuePluginEvent(fcGetRenderEventFunc(), fcPngExportTexture(_pngCtx, pngfilename, _movieTarget, true, convert));
+                GL.IssuePluginEvent(fcGetRenderEventFunc(), fcPngExportTexture(_pngCtx, pngPath, _movieTarget, true, convert));
             }
         }
 
@@ -235,21 +235,21 @@ public class OfflineRenderVR : MonoBehaviour {
     
     protected static IEnumerable<int> SaveSimple(fcEXRContext ctx, RenderTexture texture, int channels = 4, string baseChannelName = null, IList<string> customNames = null, bool flipY = true) {
         if (!texture) return Enumerable.Empty<int>();
-        IEnumerable<string> chnames = new []{"R", "G", "B", "A"};
+        IEnumerable<string> names = new []{"R", "G", "B", "A"};
         customNames = customNames ?? new List<string>();
         if (customNames.Any()) {
-            chnames = customNames;
+            names = customNames;
         }
-        customNames = chnames.ToList();
+        var channelNames = names.ToList();
         
         var calls = new List<int>();
         // At most four channels are written unless custom names are given; extra names beyond the
         // channel count are ignored.
-        for (int i = 0; i < channels && i < customNames.Count; i++) {
+        for (int i = 0; i < channels && i < channelNames.Count; i++) {
             int translation = 0;
             // With a base name, layers are named like "base.R"; without one, just the channel
             // name.
-            calls.Add(fcExrAddLayerTexture(ctx, texture, i, string.IsNullOrEmpty(baseChannelName) ? customNames[i] : baseChannelName + "." + customNames[i], translation, flipY));
+            calls.Add(fcExrAddLayerTexture(ctx, texture, i, string.IsNullOrEmpty(baseChannelName) ? channelNames[i] : baseChannelName + "." + channelNames[i], translation, flipY));
         }
         return calls;
     }
@@ -258,11 +258,11 @@ public class OfflineRenderVR : MonoBehaviour {
     #region Contexts
     private void SetupCapture() {
         SetupCubemap();
-        _equiShader = UnityEngine.Shader.Find("prinevia/CubeToEqui");
+        _equiShader = Shader.Find("prinevia/CubeToEqui");
         _equiMaterial = new Material(_equiShader);
         
         if (!string.IsNullOrEmpty(_outputPath)) {
-            System.IO.Directory.CreateDirectory(OfflineRenderUtils.ParseString(_outputPath, _cam));
+            Directory.CreateDirectory(OfflineRenderUtils.ParseString(_outputPath, _cam));
         }
 
         Application.runInBackground = true;
@@ -280,7 +280,7 @@ public class OfflineRenderVR : MonoBehaviour {
         _cubetex = new RenderTexture(_resolution/4, _resolution/4, 0, RenderTextureFormat.ARGBHalf) {
             dimension = TextureDimension.Cube,
             autoGenerateMips = false,
-            hideFlags = UnityEngine.HideFlags.DontSave
+            hideFlags = HideFlags.DontSave
         };
         _targetTexture = new RenderTexture(_resolution, _resolution/2, 24, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear) {
             enableRandomWrite = true
@@ -316,7 +316,7 @@ public class OfflineRenderVR : MonoBehaviour {
         _realtimeCapture = offlineRender.RealtimeCapture;
         _videoBitrate = offlineRender.VideoBitrate;
         if (!string.IsNullOrEmpty(_outputPath)) {
-            System.IO.Directory.CreateDirectory(OfflineRenderUtils.ParseString(_outputPath, _cam));
+            Directory.CreateDirectory(OfflineRenderUtils.ParseString(_outputPath, _cam));
         }
         // Contexts are rebuilt after copying settings because the movie context depends on
         // resolution, path and bitrate.
@@ -329,22 +329,22 @@ public class OfflineRenderVR : MonoBehaviour {
 
     private void CreateContexts() {
 
-        var ecf = fcExrConfig.default_value;
+        var exrConfig = fcExrConfig.default_value;
         // A negative queue limit is clamped to 0 before being handed to the encoder.
-        ecf.max_active_tasks = _maximumQueue >= 0 ? _maximumQueue : 0;
-        _ctx = fcExrCreateContext(ref ecf);
+        exrConfig.max_active_tasks = _maximumQueue >= 0 ? _maximumQueue : 0;
+        _ctx = fcExrCreateContext(ref exrConfig);
 
-        var png = fcPngConfig.default_value;
-        png.max_active_tasks = _maximumQueue >= 0 ? _maximumQueue : 0;
-        _pngCtx = fcPngCreateContext(ref png);
+        var pngConfig = fcPngConfig.default_value;
+        pngConfig.max_active_tasks = _maximumQueue >= 0 ? _maximumQueue : 0;
+        _pngCtx = fcPngCreateContext(ref pngConfig);
 
         if (_movieExport) {
             int w = _resolution;
             int h = _resolution / 2;
             string path = OfflineRenderUtils.ParseString(_outputPath, _cam);
             string filename = OfflineRenderUtils.ParseString(_outputFilename, _cam);
-            string moviePath = UnityPath.Combine(path, $"{filename}.mp4");
-            System.IO.Directory.CreateDirectory(path);
+            string moviePath = Path.Combine(path, $"{filename}.mp4");
+            Directory.CreateDirectory(path);
 
             fcMP4Config mp4Conf = fcMP4Config.default_value;
             mp4Conf.video = true;
@@ -373,7 +373,6 @@ public class OfflineRenderVR : MonoBehaviour {
             _ctx.ptr = IntPtr.Zero;
             fcPngDestroyContext(_pngCtx);
             _pngCtx.ptr = IntPtr.Zero;
-            return;
         });
         
         // The movie context exists only if it was created; _movieInit prevents releasing handles
@@ -394,7 +393,6 @@ public class OfflineRenderVR : MonoBehaviour {
                     fcDestroyStream(_ostream);
                     _ostream.ptr = IntPtr.Zero;
                 }
-                return;
             });
         }
         

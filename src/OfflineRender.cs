@@ -212,7 +212,7 @@ namespace prinevia.runtime
             if (!Debug) Application.runInBackground = true;
 
             InternalDebug("[OfflineRender] Starting....");
-            InternalDebug("[OfflineRender] Version {0}", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
+            InternalDebug("[OfflineRender] Version {0}", Assembly.GetExecutingAssembly().GetName().Version);
 
             InternalDebug("[OfflineRender] Unity version {0}", Application.unityVersion);
             InternalDebug("[OfflineRender] Rendering path is {0}", cam_.actualRenderingPath);
@@ -386,16 +386,16 @@ namespace prinevia.runtime
 
         private void CreateContexts()
         {
-            fcAPI.fcExrConfig config = fcAPI.fcExrConfig.default_value;
+            fcAPI.fcExrConfig exrConfig = fcAPI.fcExrConfig.default_value;
             // A negative queue size is clamped to 0.
-            config.max_active_tasks = MaximumQueue >= 0 ? MaximumQueue : 0;
-            ctx_ = fcAPI.fcExrCreateContext(ref config);
+            exrConfig.max_active_tasks = MaximumQueue >= 0 ? MaximumQueue : 0;
+            ctx_ = fcAPI.fcExrCreateContext(ref exrConfig);
 
 
             // PNG
-            fcAPI.fcPngConfig configp = fcAPI.fcPngConfig.default_value;
-            configp.max_active_tasks = MaximumQueue >= 0 ? MaximumQueue : 0;
-            pngCtx_ = fcAPI.fcPngCreateContext(ref configp);
+            fcAPI.fcPngConfig pngConfig = fcAPI.fcPngConfig.default_value;
+            pngConfig.max_active_tasks = MaximumQueue >= 0 ? MaximumQueue : 0;
+            pngCtx_ = fcAPI.fcPngCreateContext(ref pngConfig);
 
             // MOVIE
             if (MovieExport)
@@ -549,7 +549,7 @@ namespace prinevia.runtime
                                 InternalDebug("[OfflineRender] Element {0} is using blit pass {1}:{2}", element.Name, pass, passName);
 
                                 if (CaptureUI && beauty)
-                                    Graphics.Blit(element.ElementFrameBuffer, tempPng, equiMaterial_, 3);
+                                    Graphics.Blit(element.ElementFrameBuffer, tempPng, equiMaterial_, pass);
                                 else
                                     Graphics.Blit(element.ElementFrameBuffer, tempPng);
 
@@ -659,7 +659,7 @@ namespace prinevia.runtime
                 InternalDebug("[OfflineRender] Adding " + element);
             if (RenderElements.Any(a => a.GetType() == Type.GetType(element))) return;
 
-            var type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(domainAssembly => domainAssembly.GetTypes(), (domainAssembly, assemblyType) => new { domainAssembly, assemblyType }).Where(a => a.assemblyType.IsSubclassOf(typeof(BaseRenderElement))).Select(a => a.assemblyType).FirstOrDefault(c => c.FullName.StartsWith(element));
+            var type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(domainAssembly => domainAssembly.GetTypes()).Where(assemblyType => assemblyType.IsSubclassOf(typeof(BaseRenderElement))).FirstOrDefault(c => c.FullName.StartsWith(element));
             if (type == null)
             {
                 UnityEngine.Debug.LogWarningFormat("[OfflineRender] Could't create element of type: {0}", element);
@@ -778,18 +778,18 @@ namespace prinevia.runtime
                 return;
 
             // Create a local array of the maximum of four channel names passed in from the customNames list, or our default set of RGBA names.
-            IEnumerable<string> TheNames = new string[] { "R", "G", "B", "A" };
+            IEnumerable<string> names = new string[] { "R", "G", "B", "A" };
             // When no custom channel names are given, the layers are named RGBA. At most
             // "channels" names are written, so extra custom names are ignored.
             if ((customNames ?? new List<string>()).Any())
-                TheNames = customNames;
-            IList<string> TheList = TheNames.ToList();
+                names = customNames;
+            IList<string> channelNames = names.ToList();
 
-            for (var i = 0; i < channels && i < TheList.Count(); i++)
+            for (var i = 0; i < channels && i < channelNames.Count; i++)
             {
                 // A base name becomes a prefix, so "diffuse" produces channels named like
                 // diffuse.R.
-                fcAPI.fcExrAddLayerPixels(ctx, texture, i, string.IsNullOrEmpty(baseChannelName) ? TheList[i] : baseChannelName + "." + TheList[i], flipY);
+                fcAPI.fcExrAddLayerPixels(ctx, texture, i, string.IsNullOrEmpty(baseChannelName) ? channelNames[i] : baseChannelName + "." + channelNames[i], flipY);
             }
         }
     }

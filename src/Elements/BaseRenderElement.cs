@@ -120,16 +120,16 @@ namespace prinevia.runtime.Elements
 		{
 			if (!texture) return;
 			IEnumerable<string> names = new[] {"R", "G", "B", "A"};
-			var enumerable = customNames ?? new List<string>();
-			if (enumerable.Any())
+			var givenNames = customNames ?? new List<string>();
+			if (givenNames.Any())
 			{
-				names = enumerable;
+				names = givenNames;
 			}
 
-			var rgbaNames = names.ToList();
-			for (int i = 0; i < channels && i < rgbaNames.Count; ++i)
+			var channelNames = names.ToList();
+			for (int i = 0; i < channels && i < channelNames.Count; ++i)
 			{
-				fcExrAddLayerPixels (ctx, texture, i, string.IsNullOrEmpty(baseChannelName) ? rgbaNames[i] : $"{baseChannelName}.{rgbaNames[i]}", flipY);
+				fcExrAddLayerPixels (ctx, texture, i, string.IsNullOrEmpty(baseChannelName) ? channelNames[i] : $"{baseChannelName}.{channelNames[i]}", flipY);
 			}
 		}
 

@@ -19,7 +19,7 @@ namespace prinevia.runtime.Elements
 		public override void SetupCamera()
 		{
 			bool hdr = Cam.allowHDR;
-			this._cam = Cam;
+			_cam = Cam;
 			_isUnity56 = Application.unityVersion.Contains("5.6");
 			
 			ElementFrameBuffer = CreateFrameBuffer(RenderTextureFormat.ARGB32,0, Cam, hdr);

@@ -40,11 +40,10 @@ namespace prinevia.runtime.Elements
 	        {
 		        RenderTexture shadowTex = CreateFrameBuffer(RenderTextureFormat.ARGB32, 0, Cam);
 
-				CommandBuffer cb = new CommandBuffer() {name = $"Light Shadow Pass - {light.name}"};
 		        // After the screen-space mask, the current target holds this light's shadow mask,
 		        // which the blit copies out.
-		        light.AddCommandBuffer(LightEvent.AfterScreenspaceMask, cb);
-		        BufferRemovals.Add(() => { if (light) light.RemoveCommandBuffer(LightEvent.AfterScreenspaceMask, cb); });
+		        CommandBuffer cb = CreateBufferForLight(light, LightEvent.AfterScreenspaceMask);
+		        cb.name = $"Light Shadow Pass - {light.name}";
 				cb.Blit(BuiltinRenderTextureType.CurrentActive, shadowTex);
 		        _shadowTextures.Add(shadowTex);
 	        }
